@@ -1,0 +1,10 @@
+namespace SymeLio.Internal
+{
+enum MethodConfiguration
+{
+	Get,
+	Post,
+	NoPostThenGet,
+}
+
+}
