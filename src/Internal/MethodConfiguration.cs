@@ -5,6 +5,7 @@ enum MethodConfiguration
 	Get,
 	Post,
 	NoPostThenGet,
+	Unknow,
 }
 
 }
