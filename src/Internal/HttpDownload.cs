@@ -21,7 +21,7 @@ namespace SymeLio.Internal
 		}
 
 		/// <summary>
-		/// Makes at most MaximumAutomaticRedirections + 1 attempts and stops at the first success
+		/// Makes at most MaximumAutoRetries + 1 attempts and stops at the first success
 		/// or on cancel or shutdown. _errorMessage keeps the last attempt's message, which is null
 		/// after a success.
 		/// </summary>
@@ -33,7 +33,7 @@ namespace SymeLio.Internal
 			// previous token.
 			_cancelToken = cancel_token;
 
-			for (var i = 0; i <= _strategy.MaximumAutomaticRedirections; ++i) {
+			for (var i = 0; i <= _strategy.MaximumAutoRetries; ++i) {
 				if (! NotCanceled(out _errorMessage))
 					break;
 					
