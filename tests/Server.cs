@@ -14,7 +14,7 @@ namespace SymeLio.Tests
 {
     /// <summary>
     /// An HttpListener on 127.0.0.1 that answers the tests: /file (with Range), /slow?ms=N (the file
-    /// after a wait), /echo (method, body, User-Agent and Referer), /status (500); Hits counts
+    /// after a wait), /echo (method, body, User-Agent and Referer, chunked), /status (500); Hits counts
     /// the requests to a path. Config builds the XML settings documents.
     /// </summary>
     static class Server
@@ -39,7 +39,7 @@ namespace SymeLio.Tests
             new Thread(() => {
                 while (true) {
                     var context = _listener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                    new Thread(() => Answer(context)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
         }
@@ -66,6 +66,7 @@ namespace SymeLio.Tests
                     var body = new StreamReader(request.InputStream).ReadToEnd();
                     output = Encoding.UTF8.GetBytes(request.HttpMethod + "|" + body + "|" + request.UserAgent + "|" + request.Headers["Referer"]);
                     response.ContentType = "text/plain; charset=utf-8";
+                    response.SendChunked = true;
                 } else if (path == "/status") {
                     response.StatusCode = 500;
                 } else if (path == "/slow") {
@@ -80,7 +81,8 @@ namespace SymeLio.Tests
                     output = new byte[Body.Length - from];
                     Array.Copy(Body, from, output, 0, output.Length);
                 }
-                response.ContentLength64 = output.Length;
+                if (!response.SendChunked)
+                    response.ContentLength64 = output.Length;
                 response.OutputStream.Write(output, 0, output.Length);
                 response.Close();
             } catch (Exception) {
@@ -92,7 +94,7 @@ namespace SymeLio.Tests
         {
             return "<HttpStrategy name='" + name + "'><Method>" + method + "</Method><Timeout>" + timeout + "</Timeout>"
                 + "<Interval>10</Interval><AllowPartialContent>" + (partial ? "true" : "false") + "</AllowPartialContent>"
-                + "<MaximumAutomaticRedirections>2</MaximumAutomaticRedirections><MaximumAutoRetries>" + retries + "</MaximumAutoRetries>"
+                + "<MaximumAutomaticRedirections>1</MaximumAutomaticRedirections><MaximumAutoRetries>" + retries + "</MaximumAutoRetries>"
                 + "<Referer>http://strategy/</Referer><UserAgent>StrategyAgent</UserAgent>"
                 + "<ExpectContentTypes><ContentTypePattern>" + pattern + "</ContentTypePattern></ExpectContentTypes></HttpStrategy>";
         }
