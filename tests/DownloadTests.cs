@@ -50,6 +50,23 @@ namespace SymeLio.Tests
         }
 
         [Fact]
+        public void ResumeWithoutLengthOrRangeGivesWholeFile()
+        {
+            var download = Create(true);
+            var file = Path.GetTempFileName();
+            try {
+                foreach (var query in new[] { "?chunked=1", "?norange=1" }) {
+                    using (var stream = File.Create(file))
+                        stream.Write(Server.Body, 0, 1000);
+                    Assert.True(download.Invoke(Server.Url + "file" + query, file, CancellationToken.None), download.GetLastErrorMessage());
+                    Assert.Equal(Server.Body, File.ReadAllBytes(file));
+                }
+            } finally {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void DownloadsToMemory()
         {
             var download = Create(false);

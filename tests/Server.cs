@@ -13,9 +13,10 @@ using Xunit;
 namespace SymeLio.Tests
 {
     /// <summary>
-    /// An HttpListener on 127.0.0.1 that answers the tests: /file (with Range), /slow?ms=N (the file
-    /// after a wait), /echo (method, body, User-Agent and Referer, chunked), /status (500); Hits counts
-    /// the requests to a path. Config builds the XML settings documents.
+    /// An HttpListener on 127.0.0.1 that answers the tests: /file (with Range, which ?norange ignores,
+    /// and chunked with no length for ?chunked), /slow?ms=N (the file after a wait), /echo (method,
+    /// body, User-Agent and Referer, chunked), /status (500); Hits counts the requests to a path.
+    /// Config builds the XML settings documents.
     /// </summary>
     static class Server
     {
@@ -62,6 +63,7 @@ namespace SymeLio.Tests
             try {
                 byte[] output = Body;
                 response.ContentType = "application/octet-stream";
+                response.SendChunked = request.QueryString["chunked"] != null;
                 if (path == "/echo") {
                     var body = new StreamReader(request.InputStream).ReadToEnd();
                     output = Encoding.UTF8.GetBytes(request.HttpMethod + "|" + body + "|" + request.UserAgent + "|" + request.Headers["Referer"]);
@@ -73,7 +75,7 @@ namespace SymeLio.Tests
                     Thread.Sleep(int.Parse(request.QueryString["ms"]));
                 }
 
-                var range = request.Headers["Range"];
+                var range = request.QueryString["norange"] == null ? request.Headers["Range"] : null;
                 if (range != null) {
                     int from = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
                     response.StatusCode = 206;

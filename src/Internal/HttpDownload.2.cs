@@ -285,6 +285,16 @@ namespace SymeLio.Internal
 					return false;
 				}
 
+				// A server that ignores the Range answers 200 with the whole body, so a resumed
+				// file is written again from its start.
+				if (_httpWebResponse.StatusCode == HttpStatusCode.OK && prog_received > 0) {
+					var fileName = _outputFileStream.Name;
+					_outputFileStream.Close();
+					_outputFileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None);
+					prog_received = 0;
+					prog_total = 0;
+				}
+
 				errorMessage = null;
 				return true;
 			}
@@ -292,9 +302,9 @@ namespace SymeLio.Internal
 			private bool ReadDataToOutputStream(out string errorMessage)
 			{
 				LogDebug("HttpDownload begin to loading data from web stream.");
-				// ContentLength is -1 when unknown. For a new file, prog_total then stays at or
-				// below 0 and reading continues until a zero-length read.
-				prog_total += _httpWebResponse.ContentLength;
+				// ContentLength is -1 when unknown. prog_total is then -1, also for a resumed file,
+				// and reading continues until a zero-length read.
+				prog_total = _httpWebResponse.ContentLength < 0 ? -1 : prog_total + _httpWebResponse.ContentLength;
 				byte[] buf = new byte[1024];
 
 				Stream readStream = null;
