@@ -30,6 +30,7 @@ namespace SymeLio
             // Replaces any schemas already on the document, so only the embedded schema applies.
             configDoc.Schemas = new XmlSchemaSet();
             configDoc.Schemas.Add(XmlSchema.Read(schemaStream, null));
+            schemaStream.Dispose();
 
             bool errorOccurred = false;
 

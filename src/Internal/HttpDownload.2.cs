@@ -146,7 +146,7 @@ namespace SymeLio.Internal
 			{
 				PerformanceCounter.Set();
 				try {
-					_httpWebRequest = WebRequest.Create(requestUrl) as HttpWebRequest;
+					_httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUrl);
 				} catch (Exception e) {
 					errorMessage = e.GetType().Name + " - " + e.Message;
 					return false;

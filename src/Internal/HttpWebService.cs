@@ -165,7 +165,7 @@ namespace SymeLio.Internal
 
             try
             {
-                req = WebRequest.Create(url) as HttpWebRequest;
+                req = (HttpWebRequest)WebRequest.Create(url);
             }
             catch(Exception exc)
             {
