@@ -67,7 +67,7 @@ namespace SymeLio.Internal
 			}
 
 			/// <summary>
-			/// The memory stream stays open here because RequestInternal2 hands it to the owner.
+			/// The memory stream stays open here because RequestInternal hands it to the owner.
 			/// </summary>
 			private void CleanupWithSucceed()
 			{
@@ -354,7 +354,7 @@ namespace SymeLio.Internal
 				}
 			}
 
-			public bool RequestInternal2(string url, string target_file, out string errorMessage)
+			public bool RequestInternal(string url, string target_file, out string errorMessage)
 			{
 				prog_total = 0;
 				prog_received = 0;

@@ -41,7 +41,7 @@ namespace SymeLio.Internal
 					break;
 
 				var helper = new RequestInternalHelper(this);
-				if (helper.RequestInternal2(url, temp_file, out _errorMessage)) {
+				if (helper.RequestInternal(url, temp_file, out _errorMessage)) {
 					tmp = true;
 					break;
 				}
