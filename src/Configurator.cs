@@ -24,8 +24,7 @@ namespace SymeLio
         /// </summary>
         public static bool Config(XmlDocument configDoc)
         {
-            Type typeReflector = typeof(Configurator);
-            Stream schemaStream = typeReflector.Assembly.GetManifestResourceStream("SymeLio.HttpConfig.xsd");
+            Stream schemaStream = typeof(Configurator).Assembly.GetManifestResourceStream("SymeLio.HttpConfig.xsd");
 
             // Replaces any schemas already on the document, so only the embedded schema applies.
             configDoc.Schemas = new XmlSchemaSet();
@@ -81,17 +80,17 @@ namespace SymeLio
                 // Server and Port are read without null checks, so this relies on the schema
                 // requiring them inside DefaultWebProxy. Password is used only when UserName is
                 // present, and a missing Password becomes an empty string.
-                XmlNode node = xmlNode.SelectSingleNode("Server");
-                XmlNode node1 = xmlNode.SelectSingleNode("Port");
-                XmlNode node2 = xmlNode.SelectSingleNode("UserName");
-                XmlNode node3 = xmlNode.SelectSingleNode("Password");
+                XmlNode serverNode = xmlNode.SelectSingleNode("Server");
+                XmlNode portNode = xmlNode.SelectSingleNode("Port");
+                XmlNode userNameNode = xmlNode.SelectSingleNode("UserName");
+                XmlNode passwordNode = xmlNode.SelectSingleNode("Password");
 
-                defaultWebProxy = new WebProxy(node.InnerText, int.Parse(node1.InnerText));
+                defaultWebProxy = new WebProxy(serverNode.InnerText, int.Parse(portNode.InnerText));
 
-                if (node2 != null)
+                if (userNameNode != null)
                 {
-                    NetworkCredential cre = new NetworkCredential(node2.InnerText, node3 == null ? "" : node3.InnerText);
-                    defaultWebProxy.Credentials = cre;
+                    NetworkCredential credential = new NetworkCredential(userNameNode.InnerText, passwordNode == null ? "" : passwordNode.InnerText);
+                    defaultWebProxy.Credentials = credential;
                 }
             }
 
@@ -110,17 +109,17 @@ namespace SymeLio
                 int numRetries = int.Parse(strategyNode.SelectSingleNode("MaximumAutoRetries").InnerText);
                 string referer = null;
                 string user_agent = null;
-                XmlNode node1 = strategyNode.SelectSingleNode("Referer");
-                if (node1 != null)
+                XmlNode refererNode = strategyNode.SelectSingleNode("Referer");
+                if (refererNode != null)
                 {
-                    referer = node1.InnerText;
+                    referer = refererNode.InnerText;
                 }
 
-                XmlNode node2 = strategyNode.SelectSingleNode("UserAgent");
+                XmlNode userAgentNode = strategyNode.SelectSingleNode("UserAgent");
 
-                if (node2 != null)
+                if (userAgentNode != null)
                 {
-                    user_agent = node2.InnerText;
+                    user_agent = userAgentNode.InnerText;
                 }
 
                 // The poll interval has a floor of 10 ms, so a value such as 0 cannot turn the
@@ -130,7 +129,7 @@ namespace SymeLio
                     interval = 10;
                 }
 
-                HttpStrategyConfiguration c = new HttpStrategyConfiguration(name, method, timeout, interval, allowPartitalContent, maxAutoRedirect, numRetries, referer, user_agent);
+                HttpStrategyConfiguration strategy = new HttpStrategyConfiguration(name, method, timeout, interval, allowPartitalContent, maxAutoRedirect, numRetries, referer, user_agent);
 
                 // Patterns are added in document order. A strategy with no ContentTypePattern
                 // accepts no response at all.
@@ -138,10 +137,10 @@ namespace SymeLio
                 foreach (XmlElement patternNode in patternNodes)
                 {
                     ContentTypePattern pattern = new ContentTypePattern(patternNode.InnerText);
-                    c.AddContentTypePatter(pattern);
+                    strategy.AddContentTypePatter(pattern);
                 }
 
-                _strategies.Add(c);
+                _strategies.Add(strategy);
             }
 
             // The process-wide network settings are written last, only after every strategy has
