@@ -100,17 +100,13 @@ namespace SymeLio.Internal
 			/// </summary>
 			private bool AsyncReadWithStateCheck(Stream readStream, byte[] buffer, out int readed, out string errorMessage)
 			{
-				string errorMessageTmp;
-
-				if (! _httpDownload.NotCanceled(out errorMessageTmp)) {
+				if (! _httpDownload.NotCanceled(out errorMessage)) {
 					readed = 0;
-					errorMessage = errorMessageTmp;
 					return false;
 				}
 
-				if (! _httpDownload.NotShutingdown(out errorMessageTmp)) {
+				if (! _httpDownload.NotShutingdown(out errorMessage)) {
 					readed = 0;
-					errorMessage = errorMessageTmp;
 					return false;
 				}
 
@@ -118,21 +114,18 @@ namespace SymeLio.Internal
 				PerformanceCounter.Set1();
 
 				while (! ar.AsyncWaitHandle.WaitOne(_httpDownload.Strategy.Interval)) {
-					if (! _httpDownload.NotCanceled(out errorMessageTmp)) {
+					if (! _httpDownload.NotCanceled(out errorMessage)) {
 						readed = 0;
-						errorMessage = errorMessageTmp;
 						return false;
 					}
 
-					if (! _httpDownload.NotShutingdown(out errorMessageTmp)) {
+					if (! _httpDownload.NotShutingdown(out errorMessage)) {
 						readed = 0;
-						errorMessage = errorMessageTmp;
 						return false;
 					}
 					
-					if (! _httpDownload.NotTimeout(_httpDownload.Strategy.Timeout, out errorMessageTmp)) {
+					if (! _httpDownload.NotTimeout(_httpDownload.Strategy.Timeout, out errorMessage)) {
 						readed = 0;
-						errorMessage = errorMessageTmp;
 						return false;
 					}
 				}
@@ -333,8 +326,8 @@ namespace SymeLio.Internal
 						if (_outputMemoryStream != null)
 							_outputMemoryStream.Write(buf, 0, readed);
 
-						Int32 ds = PerformanceCounter.Get(); PerformanceCounter.Set();
-						_httpDownload.IncrementHttpReceivedBytes(ds, readed);
+						Int32 elapsedMilliseconds = PerformanceCounter.Get(); PerformanceCounter.Set();
+						_httpDownload.IncrementHttpReceivedBytes(elapsedMilliseconds, readed);
 
 						prog_received += readed;
 						_httpDownload.OnProgressChanged(new HttpProgressEventArgs(prog_total, prog_received));

@@ -27,7 +27,7 @@ namespace SymeLio.Internal
 		/// </summary>
 		public bool Invoke(string url, string temp_file, CancellationToken cancel_token)
 		{
-			var tmp = false;
+			var succeeded = false;
 			
 			// Stored on the instance so the helper's checks can see it; each call replaces the
 			// previous token.
@@ -42,38 +42,38 @@ namespace SymeLio.Internal
 
 				var helper = new RequestInternalHelper(this);
 				if (helper.RequestInternal(url, temp_file, out _errorMessage)) {
-					tmp = true;
+					succeeded = true;
 					break;
 				}
 			}
 
-			return tmp;
+			return succeeded;
 		}
 		
 		public IAsyncResult BeginInvoke(string url, string temp_file, CancellationToken cancel_token, AsyncCallback callback, object state)
 		{
-			var tmp = _asyncDelegate;
-			if (tmp != null)
+			var pending = _asyncDelegate;
+			if (pending != null)
 				throw new InvalidOperationException("You can't call BeginInvoke with an pending EndInvoke doesn't called.");
 
 			// The slot allows only one pending Begin/End pair. CompareExchange rejects a second
 			// caller that passed the null check at the same time.
-			var tmp2 = new InvokeDelegate(Invoke);
-			if (Interlocked.CompareExchange(ref _asyncDelegate, tmp2, tmp) != tmp)
+			var invoke = new InvokeDelegate(Invoke);
+			if (Interlocked.CompareExchange(ref _asyncDelegate, invoke, pending) != pending)
 				throw new InvalidOperationException("You can't call BeginInvoke multi-times in multi-threads.");
-			return tmp2.BeginInvoke(url, temp_file, cancel_token, callback, state);
+			return invoke.BeginInvoke(url, temp_file, cancel_token, callback, state);
 		}
 
 		public bool EndInvoke(IAsyncResult ar)
 		{
-			var tmp = _asyncDelegate;
-			if (tmp == null)
+			var pending = _asyncDelegate;
+			if (pending == null)
 				throw new InvalidOperationException("You must call EndInvoke after BeginInvoke called.");
 
 			// Clearing the slot lets BeginInvoke be called again.
-			if (Interlocked.CompareExchange(ref _asyncDelegate, null, tmp) != tmp)
+			if (Interlocked.CompareExchange(ref _asyncDelegate, null, pending) != pending)
 				throw new InvalidOperationException("You can't call EndInvoke multi-times in multi-threads.");
-			return tmp.EndInvoke(ar);
+			return pending.EndInvoke(ar);
 		}
 
 		public string GetLastErrorMessage()
@@ -99,18 +99,18 @@ namespace SymeLio.Internal
 		protected void OnProgressChanged(HttpProgressEventArgs e)
 		{
 			// The local copy means an unsubscribe after the null check cannot lead to a null call.
-			var tmp = ProgressChanged;
-			if (tmp != null) {
-				tmp(this, e);
+			var handler = ProgressChanged;
+			if (handler != null) {
+				handler(this, e);
 			}
 		}
 
 		protected HttpStrategyConfiguration Strategy { get { return _strategy; } }
 
-		protected void IncrementHttpReceivedBytes(int ds, int readed)
+		protected void IncrementHttpReceivedBytes(int elapsedMilliseconds, int readed)
 		{
 			if (_manager != null)
-				_manager.IncHttpReceivedBytes(ds, readed);
+				_manager.IncHttpReceivedBytes(elapsedMilliseconds, readed);
 		}
 
 		protected void SetMemoryDownloadBuffer(MemoryStream ms)
