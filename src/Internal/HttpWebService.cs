@@ -148,7 +148,7 @@ namespace SymeLio.Internal
         {
             #region * INITIALIZE *
 
-            long total_received_bytes = 0;
+            long total_bytes = 0;
             long received_bytes = 0;
 
             HttpWebRequest req = null;
@@ -373,7 +373,7 @@ namespace SymeLio.Internal
 
             // ContentLength is -1 when it is unknown. The total then stays at or below zero, and
             // reading continues until the stream ends.
-            total_received_bytes += rsp.ContentLength;
+            total_bytes += rsp.ContentLength;
 
             byte[] buffer = new byte[1024];
             MemoryStream mem_stm = new MemoryStream();
@@ -435,9 +435,9 @@ namespace SymeLio.Internal
                     received_bytes += rec_bytes;
                     // When the length is known, reading stops as soon as that many bytes have
                     // arrived instead of waiting for the stream to close.
-                    if(total_received_bytes > 0)
+                    if(total_bytes > 0)
                     {
-                        if(received_bytes >= total_received_bytes)
+                        if(received_bytes >= total_bytes)
                         {
                             break;
                         }
