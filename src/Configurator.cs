@@ -137,7 +137,7 @@ namespace SymeLio
                 foreach (XmlElement patternNode in patternNodes)
                 {
                     ContentTypePattern pattern = new ContentTypePattern(patternNode.InnerText);
-                    strategy.AddContentTypePatter(pattern);
+                    strategy.AddContentTypePattern(pattern);
                 }
 
                 _strategies.Add(strategy);

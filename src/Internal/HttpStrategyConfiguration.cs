@@ -56,7 +56,7 @@ namespace SymeLio.Internal
         public int MaximumAutomaticRedirections { get; private set; }
         public int MaximumAutoRetries { get; private set; }
 
-        public void AddContentTypePatter(ContentTypePattern pattern)
+        public void AddContentTypePattern(ContentTypePattern pattern)
         {
             _patterns.Add(pattern);
         }
