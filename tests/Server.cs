@@ -70,7 +70,7 @@ namespace SymeLio.Tests
                     response.ContentType = "text/plain; charset=utf-8";
                     response.SendChunked = true;
                 } else if (path == "/status") {
-                    response.StatusCode = 500;
+                    response.StatusCode = (int)HttpStatusCode.InternalServerError;
                 } else if (path == "/slow") {
                     Thread.Sleep(int.Parse(request.QueryString["ms"]));
                 }
@@ -78,7 +78,7 @@ namespace SymeLio.Tests
                 var range = request.QueryString["norange"] == null ? request.Headers["Range"] : null;
                 if (range != null) {
                     int from = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
-                    response.StatusCode = 206;
+                    response.StatusCode = (int)HttpStatusCode.PartialContent;
                     response.AddHeader("Content-Range", "bytes " + from + "-" + (Body.Length - 1) + "/" + Body.Length);
                     output = new byte[Body.Length - from];
                     Array.Copy(Body, from, output, 0, output.Length);
