@@ -65,7 +65,9 @@ namespace SymeLio.Tests
             Assert.Equal("ContentType not allowed: application/octet-stream", service.GetLastErrorMessage());
 
             Assert.Null(service.Invoke(Server.Url + "slow?ms=3000", null));
-            Assert.Equal("Timeout", service.GetLastErrorMessage());
+            // Mono also applies the request's own Timeout to BeginGetResponse, so its WebException
+            // can come before the poll loop's "Timeout".
+            Assert.Matches("^Timeout$|^WebException - The operation has timed out", service.GetLastErrorMessage());
         }
     }
 }
